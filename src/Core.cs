@@ -10,6 +10,8 @@ using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 
+[assembly: MelonInfo(typeof(SuppressionMod.Core), "SuppressionMod", "1.0.0", null)]
+
 namespace SuppressionMod
 {
     public class Core : MelonMod
