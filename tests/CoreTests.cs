@@ -236,11 +236,16 @@ namespace SuppressionMod.Tests
         [Fact]
         public void SceneChangeRestoresVolumeClearsLevelAndRebuildsOverlay()
         {
+            Host.Mod.OnSceneWasLoaded(2, "Quiet");
+            AudioListener.volume = 0.8f;
+            Host.Frames(1.1f);  // the listener is looked for again within a second, and its volume captured
             var overlay = Host.Overlay;
             Host.Hit(10f);
             Host.Frames(0.3f);
-            Host.Mod.OnSceneWasLoaded(2, "Next");
-            Assert.Equal(1f, AudioListener.volume);
+            Assert.Equal(0.8f * 0.55f, AudioListener.volume, 0.01f);
+
+            Host.Mod.OnSceneWasLoaded(3, "Next");
+            Assert.Equal(0.8f, AudioListener.volume);
             Host.Frames(1f / 60f);
             Assert.Equal(0f, Host.Level);
             Assert.NotSame(overlay, Host.Overlay);
@@ -280,7 +285,6 @@ namespace SuppressionMod.Tests
             Player.Head.gameObject.AddComponent<AudioListener>();
             Player.LeftHand = Make("LeftHand", rig.transform, new Vector3(-0.3f, 1.2f, 0.3f)).gameObject.AddComponent<Hand>();
             Player.RightHand = Make("RightHand", rig.transform, new Vector3(0.3f, 1.2f, 0.3f)).gameObject.AddComponent<Hand>();
-            Mod.OnSceneWasLoaded(1, "Test");
         }
 
         public static MelonMod Start()
@@ -291,9 +295,11 @@ namespace SuppressionMod.Tests
             return mod;
         }
 
-        // Every setting back to its default through the menu, and the level back to rest
+        // A new scene at full volume, every setting back to its default through the menu, and the level at rest
         public static void Reset()
         {
+            Mod.OnSceneWasLoaded(1, "Test");
+            AudioListener.volume = 1f;
             foreach (var b in Bools(Menu)) if (b.Value != (b.Name != "Debug Logging")) b.Toggle();
             var intensity = Element<FloatElement>("Intensity");
             while (intensity.Value > 1.05f) intensity.Decrease();
