@@ -27,7 +27,7 @@ var gun = Make("Gun", null, new Vector3(0.3f, 1.3f, 0.4f), Vector3.forward);
 Player.RightHand.attachedObject = gun.gameObject;
 mod.OnSceneWasLoaded(1, "Example");
 
-// The player aims across in front of the face; an enemy 30 m ahead aims 1 m to the side of the head
+// The player aims across the face; an enemy 30 m ahead aims 1 m beside the head
 var gunMuzzle = Make("Muzzle", gun, new Vector3(0.3f, 1.5f, 0.9f), new Vector3(-1f, 0f, 0f));
 var enemyMuzzle = Make("EnemyMuzzle", null, new Vector3(1f, 1.7f, 30f), new Vector3(0f, 0f, -1f));
 var health = new GameObject("PlayerHealth").AddComponent<Player_Health>();
@@ -49,7 +49,7 @@ Run(2.5f, "recovered");
 gettingHit.Toggle();
 health.TakeDamage(20f);
 Run(0.3f, "hit with Getting Hit off");
-gettingHit.Toggle();  // back on, so that the next run starts the same way
+gettingHit.Toggle();  // back on for the next run
 
 void Run(float seconds, string what)
 {

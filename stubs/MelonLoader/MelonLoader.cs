@@ -73,7 +73,7 @@ namespace MelonLoader
                 foreach (var entry in category.Value.Entries) table.PutValue(entry.Key, entry.Value());
                 document.PutValue(category.Key, table);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            Directory.CreateDirectory("UserData");
             File.WriteAllText(FilePath, document.SerializedValue);
         }
     }
