@@ -54,7 +54,8 @@ namespace UnityEngine
             {
                 // A RectTransform takes the place of the plain Transform
                 var old = transform;
-                (rect.parent, rect.localPosition, rect.localRotation, rect.localScale) = (old.parent, old.localPosition, old.localRotation, old.localScale);
+                (rect.parent, rect.position, rect.forward) = (old.parent, old.position, old.forward);
+                (rect.localPosition, rect.localRotation, rect.localScale) = (old.localPosition, old.localRotation, old.localScale);
                 _components.Remove(old);
                 _objects.Remove(old);
             }
