@@ -69,8 +69,8 @@ namespace SuppressionMod
 
             try
             {
-                var m = AccessTools.Method(typeof(Il2CppSLZ.Marrow.Projectile),
-                    nameof(Il2CppSLZ.Marrow.Projectile.SetBulletObject));
+                var m = AccessTools.Method(typeof(Projectile),
+                    nameof(Projectile.SetBulletObject));
                 HarmonyInstance.Patch(m,
                     postfix: new HarmonyMethod(typeof(Core).GetMethod(nameof(SetBulletObjectPostfix),
                         BindingFlags.Static | BindingFlags.NonPublic)));

@@ -8,7 +8,7 @@ namespace Il2CppSLZ.Marrow
     {
         // Not inlined, so that a Harmony patch on it is always reached
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetBulletObject(Transform startTransform, Rigidbody EmittingRigidbody, Il2CppSLZ.Marrow.AI.TriggerRefProxy proxy)
+        public void SetBulletObject(Transform startTransform, Rigidbody EmittingRigidbody, AI.TriggerRefProxy proxy)
         {
             transform.position = startTransform.position;
             transform.forward = startTransform.forward;
